@@ -8,7 +8,7 @@ namespace BravaLor.Datasources.Examples.DelphiHost
     {
         private const int constPortion = 50;
 
-        //Usage: DelphiHost <settings JSON>
+        //Usage: DelphiHost <settings JSON> [preview size]
         public static int Main(string[] args)
         {
             var datasource = new FreshdeskDatasourceDelphiComDll();
@@ -20,11 +20,20 @@ namespace BravaLor.Datasources.Examples.DelphiHost
                 Console.WriteLine("Initialize: " + datasource.Initialize(args.Length > 0 ? args[0] : null, true));
                 Console.WriteLine("AutoCreateFields: " + datasource.AutoCreateFields());
 
-                datasource.PrepareForRead();
-                Console.WriteLine("GetTotalRecords: " + datasource.GetTotalRecords());
-                while (!datasource.FinishedReading)
+                if (args.Length > 1)
                 {
-                    Console.WriteLine("ReadNextData: " + datasource.ReadNextData(constPortion));
+                    int previewSize = int.Parse(args[1]);
+                    datasource.PrepareForPreview(previewSize);
+                    Console.WriteLine("Preview: " + datasource.ReadNextData(previewSize));
+                }
+                else
+                {
+                    datasource.PrepareForRead();
+                    Console.WriteLine("GetTotalRecords: " + datasource.GetTotalRecords());
+                    while (!datasource.FinishedReading)
+                    {
+                        Console.WriteLine("ReadNextData: " + datasource.ReadNextData(constPortion));
+                    }
                 }
                 datasource.FinalizeDatasource();
                 return 0;

@@ -77,6 +77,21 @@ namespace BravaLor.Datasources.Freshdesk.Tests
         }
 
         [Fact]
+        public void PreviewGivesTheFirstRecordsAndAReadAfterItGivesAll()
+        {
+            var datasource = new FreshdeskDatasourceDelphiComDll();
+            datasource.Initialize(settings(constApiKey), true);
+            datasource.PrepareForPreview(3);
+            var preview = JArray.Parse(datasource.ReadNextData(3));
+            Assert.Equal(new[] { "2 mobile", "3 phone", "4 mobile" }, preview.Select(r => r["Identifier"] + " " + r["PhoneLabel"]));
+
+            datasource.PrepareForRead();
+            List<JToken> records = readAll(datasource);
+            Assert.Equal("2", (string)records[0]["Identifier"]);
+            Assert.Equal(100, records.Count);
+        }
+
+        [Fact]
         public void ReadWithAWrongKeyFailsWithTheApiMessage()
         {
             var datasource = new FreshdeskDatasourceDelphiComDll();

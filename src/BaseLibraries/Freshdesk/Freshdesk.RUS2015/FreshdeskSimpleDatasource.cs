@@ -63,7 +63,8 @@ namespace BravaLor.Datasources.Freshdesk.RUS2015
         //Overrides: Data Preview
         protected override void DatasourcePrepareForPreview(int PreviewSize)
         {
-            throw new NotImplementedException();
+            //A preview reads the same records from the start; the host takes the first PreviewSize
+            DatasourcePrepareForRead();
         }
 
         //Overrides: Data reading
