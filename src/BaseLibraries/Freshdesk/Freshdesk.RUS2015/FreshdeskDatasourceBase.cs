@@ -104,9 +104,9 @@ namespace BravaLor.Datasources.Freshdesk.RUS2015
             }
 
             // Remove and return the records
-            List<JToken> CDRDataReturn = _unprocessedData.GetRange(0, recordsToRemove);
+            List<JToken> returnData = _unprocessedData.GetRange(0, recordsToRemove);
             _unprocessedData.RemoveRange(0, recordsToRemove);
-            return CDRDataReturn;
+            return returnData;
         }
 
         private JToken ApiGetRequest(string DomainUrl, string ApiRequest, string ApiKey, int Page, int PageSize)
@@ -116,7 +116,7 @@ namespace BravaLor.Datasources.Freshdesk.RUS2015
                 var httpRequest = apiRequest(DomainUrl, ApiRequest, ApiKey, Page, PageSize);
                 httpRequest.Method = "GET";
 
-                using (StreamReader sr = new StreamReader(((HttpWebResponse)httpRequest.GetResponse()).GetResponseStream()))
+                using (StreamReader sr = new StreamReader(httpRequest.GetResponse().GetResponseStream()))
                 {
                     string resultstring = sr.ReadToEnd();
                     fireLog(DatasourceLogLevel.Debug, string.Format("Response from json API: {0}", resultstring));
