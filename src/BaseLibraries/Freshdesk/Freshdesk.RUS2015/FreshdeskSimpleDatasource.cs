@@ -41,7 +41,7 @@ namespace BravaLor.Datasources.Freshdesk.RUS2015
         protected override string DatasourceInitialize(string JsonDatasourceSettings, bool FullImport)
         {
             //Attempt to deserialize the JSON settings to configure internalization
-            _settings = JsonConvert.DeserializeObject<Freshdesk.RUS2015.FreshDeskSimpleSettings>(JsonDatasourceSettings);
+            _settings = JsonConvert.DeserializeObject<FreshDeskSimpleSettings>(JsonDatasourceSettings);
             if (_settings == null)
             {
                 throw new ArgumentException("Invalid Freshdesk settings.");
@@ -97,8 +97,7 @@ namespace BravaLor.Datasources.Freshdesk.RUS2015
             while ((_data.Count < Portion) & (!(_endpointsDone)))
             {
                 string endpointName = _endpointEnumerator.Current.Name;
-                IEnumerable<JToken> data = null;
-                data = ReadNextDataFromFreshdesk(Portion);
+                IEnumerable<JToken> data = ReadNextDataFromFreshdesk(Portion);
 
                 if ((null != data) && (endpointName == "Contacts"))
                 {
